@@ -1380,6 +1380,19 @@ namespace IxviNia
             }
         }
         #region part/file table management
+        /// <returns>fileIndex, -1 if not found</returns>
+        static int GetIndexOfFile(uint hash, uint locale)
+        {
+            for (int i = 0; i < Globals.MainArchive.NumOfFiles; i++)
+            {
+                if (Globals.MainArchive.fileIDs[i] == hash && Globals.MainArchive.fileInfos[i].filter == locale)
+                {
+                    return i;
+                }
+            }
+            return -1;
+        }
+
         static void CreateNewPart()
         {
             int oldFileLength = Globals.MainArchive.bigFilesStream.Length;

@@ -912,7 +912,7 @@ namespace IxviNia
 
         static string GetGameExecutableHash()
         {
-            string retStr = Localization.TR_ERR_UnknownValue;
+            string retStr = string.Empty;
 
             string filePath = Path.Combine(Globals.RootPath, "TombRaiderUnderworld.exe");
 

@@ -3,6 +3,7 @@ using Microsoft.Win32;
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using Xunit;
 
@@ -36,6 +37,11 @@ namespace IxviNia.Tests
             return File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tools", name));
         }
 
+        private string Log
+        {
+            get { return Path.Combine(m_Folder, "ELVITRO_Yukleyici_detaylı_Log.txt"); }
+        }
+
         private static string RegisteredNewParts()
         {
             using (var key = Registry.LocalMachine.OpenSubKey(s_RegAppKey))
@@ -56,6 +62,7 @@ namespace IxviNia.Tests
             Assert.True(File.Exists(Backup));
             Assert.True(File.Exists(Part(1)));
             Assert.Equal("1;", RegisteredNewParts());
+            Assert.False(File.Exists(Log));
             Assert.Equal(Tool("main_font.dds"), Archive.Read(m_Folder, GameFolder.FontTexture, GameFolder.AllLocales));
             Assert.Equal(Tool("tr_tr_local_t_l"), Archive.Read(m_Folder, GameFolder.StringTable, GameFolder.TurkishLocale));
             Assert.Equal(englishTable, Archive.Read(m_Folder, GameFolder.StringTable, GameFolder.EnglishLocale));
@@ -95,6 +102,20 @@ namespace IxviNia.Tests
         }
 
         [Fact]
+        public void PatchWithLoggingWritesTheDetailedLog()
+        {
+            GameFolder.Create(m_Folder, 0);
+            byte[] exeHash = MD5.Create().ComputeHash(File.ReadAllBytes(Path.Combine(m_Folder, "TombRaiderUnderworld.exe")));
+
+            Assert.Equal(1, Installer.Run(out _, "ADPATCH", m_Folder, "/disablelogging"));
+
+            string log = File.ReadAllText(Log);
+            string hash = string.Concat(exeHash.Select(b => b.ToString("X")));
+            Assert.Contains(string.Format(Localization.TR_LOG_GI_GameEXEHash, hash) + Environment.NewLine, log);
+            Assert.Contains(Localization.TR_INFO_PatchingProcessSuccess, log);
+        }
+
+        [Fact]
         public void PatchOnPatchedFolderChangesNothing()
         {
             GameFolder.Create(m_Folder, 0);
@@ -121,7 +142,7 @@ namespace IxviNia.Tests
             Assert.False(File.Exists(Backup));
             Assert.False(File.Exists(Part(1)));
             Assert.Null(RegisteredNewParts());
-            string log = File.ReadAllText(Path.Combine(m_Folder, "ELVITRO_Yukleyici_detaylı_Log.txt"));
+            string log = File.ReadAllText(Log);
             Assert.Contains(string.Format(Localization.TR_LOG_ExTypeInfo, typeof(Exception)), log);
             Assert.Contains(string.Format(Localization.TR_LOG_ExMsgInfo, string.Format(Localization.TR_ERR_CannotFoundXInMainArchive, missingFlag.ToString("X"))), log);
         }
@@ -135,7 +156,7 @@ namespace IxviNia.Tests
 
             Assert.Contains(Localization.TR_INFO_VoiceSubtitlesInComplete, output);
             Assert.Contains(Localization.TR_INFO_PatchingProcessSuccess, output);
-            string log = File.ReadAllText(Path.Combine(m_Folder, "ELVITRO_Yukleyici_detaylı_Log.txt"));
+            string log = File.ReadAllText(Log);
             Assert.Contains(string.Format(Localization.TR_WARN_XFileIsMissing, GameFolder.VoiceStream.ToString("X")), log);
         }
 

@@ -57,7 +57,7 @@ namespace IxviNia.Tests
             byte[] englishTable = Archive.Read(m_Folder, GameFolder.StringTable, GameFolder.EnglishLocale);
             byte[] origDescription = Archive.Read(m_Folder, GameFolder.FontDescription, GameFolder.AllLocales);
 
-            Assert.Equal(1, Installer.Run(out string output, "ADPATCH", m_Folder));
+            Assert.Equal(1, Installer.Run(out _, "ADPATCH", m_Folder));
 
             Assert.True(File.Exists(Backup));
             Assert.True(File.Exists(Part(1)));

@@ -102,6 +102,22 @@ namespace IxviNia.Tests
         }
 
         [Fact]
+        public void PatchDeletesLeftoverPartsNamedInTheRegistry()
+        {
+            GameFolder.Create(m_Folder, 0);
+            File.WriteAllBytes(Part(2), new byte[2048]);
+            using (var key = Registry.LocalMachine.CreateSubKey(s_RegAppKey))
+            {
+                key.SetValue("NEW", "2;");
+            }
+
+            Assert.Equal(1, Installer.Run(out _, "ADPATCH", m_Folder));
+
+            Assert.False(File.Exists(Part(2)));
+            Assert.Equal("1;", RegisteredNewParts());
+        }
+
+        [Fact]
         public void PatchWithLoggingWritesTheDetailedLog()
         {
             GameFolder.Create(m_Folder, 0);

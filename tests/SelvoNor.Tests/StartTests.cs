@@ -23,6 +23,7 @@ namespace IxviNia.Tests
             Assert.Equal(0, exitCode);
             Assert.Contains(string.Format(Localization.TR_ERR_XIsNotGameFolder, folder), output);
             Assert.Empty(Directory.GetFileSystemEntries(folder));
+            Directory.Delete(folder);
         }
     }
 }

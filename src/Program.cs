@@ -640,9 +640,6 @@ namespace IxviNia
                 int[] newParts = null;
                 ReadRegNewPartInfo(out newParts);
 
-                Registry.LocalMachine.DeleteSubKey(s_RegAppKey, false);
-                Registry.LocalMachine.DeleteSubKey(s_RegAppRootKey, false);
-
                 if (newParts != null)
                 {
                     for (int i = 0; i < newParts.Length; i++)
@@ -656,6 +653,9 @@ namespace IxviNia
                         }
                     }
                 }
+
+                Registry.LocalMachine.DeleteSubKey(s_RegAppKey, false);
+                Registry.LocalMachine.DeleteSubKey(s_RegAppRootKey, false);
             }
             catch
             {

@@ -15,11 +15,21 @@ namespace IxviNia.Tests
     public class GameFolderTests : IDisposable
     {
         private static readonly string s_RegAppKey = @"SOFTWARE\ELVITRODilYukleyici";
+        private static readonly string s_OtherSoftwareKey = @"SOFTWARE\OtherSoftware";
         private readonly string m_Folder = Installer.NewFolder();
+
+        /// <summary>
+        /// The machine-wide software key holds other programs' keys, as it always does
+        /// </summary>
+        public GameFolderTests()
+        {
+            Registry.LocalMachine.CreateSubKey(s_OtherSoftwareKey).Close();
+        }
 
         public void Dispose()
         {
             Directory.Delete(m_Folder, true);
+            Registry.LocalMachine.DeleteSubKey(s_OtherSoftwareKey, false);
         }
 
         private string Part(int index)

@@ -61,7 +61,7 @@ namespace IxviNia
             public uint GetReferenceCount() => RefHeader >> 8;
         }
 
-        private class XEntryInfoIntermediateByIndex : IComparer<EntryInfoIntermediate>
+        private class EntryInfoIntermediateByIndex : IComparer<EntryInfoIntermediate>
         {
             public int Compare(EntryInfoIntermediate x, EntryInfoIntermediate y)
             {
@@ -220,10 +220,10 @@ namespace IxviNia
 
                     for (int j = 0; j < cinStream.NumOfSubtitles; ++j)
                     {
-                        ref var cinSubtile = ref cinStream.cinematicSubtitles[j];
-                        cinSubtile.offsetOfHeaderStream = br.ReadUInt32();
-                        cinSubtile.offsetOfSubtitleStream = br.ReadUInt32();
-                        cinSubtile.sizeOfSubtitle = br.ReadInt32();
+                        ref var cinSubtitle = ref cinStream.cinematicSubtitles[j];
+                        cinSubtitle.offsetOfHeaderStream = br.ReadUInt32();
+                        cinSubtitle.offsetOfSubtitleStream = br.ReadUInt32();
+                        cinSubtitle.sizeOfSubtitle = br.ReadInt32();
                     }
                 }
                 for (int i = 0; i < cineStreamDatabase.NumOfStreams; ++i)
@@ -345,12 +345,12 @@ namespace IxviNia
                 origFontWriter.Write(newEntryHeader.Id);
                 origFontWriter.Write(newEntryHeader.LangId);
 
-                byte[] in_ = null;
+                byte[] remainingData = null;
                 workFile.Position = offset + lenDropSection;
-                in_ = origFontReader.ReadBytes((int)(workFile.Length - workFile.Position));
+                remainingData = origFontReader.ReadBytes((int)(workFile.Length - workFile.Position));
                 workFile.Position = offset;
                 origFontWriter.Write(newFontReader.ReadBytes((int)(newDescriptionStream.Length - newDescriptionStream.Position)));
-                origFontWriter.Write(in_);
+                origFontWriter.Write(remainingData);
 
                 CreateNewPartIfNeeded((uint)workFile.Length);
                 ImportNewOffset(iLoc);
@@ -1125,7 +1125,7 @@ namespace IxviNia
                     }
 
                     // Sort by Index, Ascending
-                    Array.Sort(entryInfos, new XEntryInfoIntermediateByIndex());
+                    Array.Sort(entryInfos, new EntryInfoIntermediateByIndex());
 
                     for (int k = 0; k < entryInfos.Length; ++k)
                     {
@@ -1158,7 +1158,7 @@ namespace IxviNia
         #endregion
 
         #region File operation
-        static void WriteFile(FileStream scrFile, FileStream destFile, uint fileSize)
+        static void WriteFile(FileStream srcFile, FileStream destFile, uint fileSize)
         {
             var bufferSize = fileSize % 2048;
             var numOfChunks = (fileSize - bufferSize) / 2048;
@@ -1168,25 +1168,25 @@ namespace IxviNia
             {
                 for (long i = 0; i < (long)numOfChunks; i++)
                 {
-                    scrFile.Read(tempBuffer, 0, tempBuffer.Length);
+                    srcFile.Read(tempBuffer, 0, tempBuffer.Length);
                     destFile.Write(tempBuffer, 0, tempBuffer.Length);
                 }
             }
 
             if (bufferSize > 0)
             {
-                scrFile.Read(tempBuffer, 0, (int)bufferSize);
+                srcFile.Read(tempBuffer, 0, (int)bufferSize);
                 destFile.Write(tempBuffer, 0, (int)bufferSize);
             }
             destFile.Flush();
 
         }
 
-        static void WriteWithPadding(FileStream scrFile, FileStream destFile, uint paddingSize)
+        static void WriteWithPadding(FileStream srcFile, FileStream destFile, uint paddingSize)
         {
             uint padding = 0;
-            padding = paddingSize - (uint)scrFile.Length % paddingSize;
-            WriteFile(scrFile, destFile, (uint)scrFile.Length);
+            padding = paddingSize - (uint)srcFile.Length % paddingSize;
+            WriteFile(srcFile, destFile, (uint)srcFile.Length);
 
             byte[] empty = new byte[padding];
             if (padding < paddingSize)
@@ -1368,15 +1368,15 @@ namespace IxviNia
 
             for (int i = 0; i < (int)numOfEntries; ++i)
             {
-                DrmEntryHeader ntry = new DrmEntryHeader();
-                ntry.DataSize = br.ReadUInt32();
-                ntry.Type = br.ReadByte();
-                ntry.Flag = br.ReadByte();
-                ntry.Dummy = br.ReadUInt16();
-                ntry.RefHeader = br.ReadUInt32();
-                ntry.Id = br.ReadUInt32();
-                ntry.LangId = br.ReadUInt32();
-                entries.Add(ntry);
+                DrmEntryHeader entry = new DrmEntryHeader();
+                entry.DataSize = br.ReadUInt32();
+                entry.Type = br.ReadByte();
+                entry.Flag = br.ReadByte();
+                entry.Dummy = br.ReadUInt16();
+                entry.RefHeader = br.ReadUInt32();
+                entry.Id = br.ReadUInt32();
+                entry.LangId = br.ReadUInt32();
+                entries.Add(entry);
             }
         }
         #region part/file table management
@@ -1565,18 +1565,18 @@ namespace IxviNia
 
                     for (int j = 0; j < voiStream.NumOfSubtitles; ++j)
                     {
-                        ref var voiSubtile = ref voiStream.voiceSubtitles[j];
-                        voiSubtile.offsetOfHeaderStream = br.ReadUInt32();
+                        ref var voiSubtitle = ref voiStream.voiceSubtitles[j];
+                        voiSubtitle.offsetOfHeaderStream = br.ReadUInt32();
                         {
                             int numOfTexts = 1;
-                            voiSubtile.NumOfTexts = numOfTexts;
-                            voiSubtile.Texts = new List<string>(numOfTexts);
-                            voiSubtile.SizeOfTexts = new List<int>(numOfTexts);
+                            voiSubtitle.NumOfTexts = numOfTexts;
+                            voiSubtitle.Texts = new List<string>(numOfTexts);
+                            voiSubtitle.SizeOfTexts = new List<int>(numOfTexts);
 
                             for (int k = 0; k < numOfTexts; k++)
                             {
                                 int size = br.ReadInt32();
-                                voiSubtile.SizeOfTexts.Add(size);
+                                voiSubtitle.SizeOfTexts.Add(size);
                             }
                         }
                     }

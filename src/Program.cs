@@ -332,8 +332,7 @@ namespace IxviNia
                     throw new Exception(Localization.TR_ERR_FontDescriptionTagIsMissing);
                 }
 
-                uint lenDropSection = 0;
-                lenDropSection = origEntryList[foundIndex].DataSize + (origEntryList[foundIndex].GetReferenceCount() * 8);
+                uint lenDropSection = origEntryList[foundIndex].DataSize + (origEntryList[foundIndex].GetReferenceCount() * 8);
 
                 //Write Header
                 workFile.Position = newOffsetHeader;
@@ -345,9 +344,8 @@ namespace IxviNia
                 origFontWriter.Write(newEntryHeader.Id);
                 origFontWriter.Write(newEntryHeader.LangId);
 
-                byte[] remainingData = null;
                 workFile.Position = offset + lenDropSection;
-                remainingData = origFontReader.ReadBytes((int)(workFile.Length - workFile.Position));
+                byte[] remainingData = origFontReader.ReadBytes((int)(workFile.Length - workFile.Position));
                 workFile.Position = offset;
                 origFontWriter.Write(newFontReader.ReadBytes((int)(newDescriptionStream.Length - newDescriptionStream.Position)));
                 origFontWriter.Write(remainingData);
@@ -568,7 +566,7 @@ namespace IxviNia
 
         static void ResetGlobals(string dir)
         {
-            Globals.MainArchive = new Globals.BigFile();
+            Globals.MainArchive = new BigFile();
             Globals.NumOfNewParts = 0;
             Globals.RootPath = dir + "\\";
             Globals.NewPartFile = null;
@@ -646,7 +644,7 @@ namespace IxviNia
                     {
                         try
                         {
-                            System.IO.File.Delete(Globals.RootPath + "EIDOS_CD" + newParts[i].ToString());
+                            File.Delete(Globals.RootPath + "EIDOS_CD" + newParts[i].ToString());
                         }
                         catch
                         {
@@ -727,12 +725,12 @@ namespace IxviNia
             {
                 max = Math.Max(max, (ulong)Globals.MainArchive.fileInfos[i].offset * 2048);
             }
-            max += (157286399);
+            max += 157286399;
             unchecked
             {
-                uint numOfFiles = (uint)(max / (157286400));
+                uint numOfFiles = (uint)(max / 157286400);
 
-                Globals.NumOfOrgParts = (numOfFiles);
+                Globals.NumOfOrgParts = numOfFiles;
                 Globals.MainArchive.bigFilesStream = new FileStream[numOfFiles];
 
                 for (int i = 0; i < numOfFiles; i++)
@@ -916,11 +914,10 @@ namespace IxviNia
 
             string filePath = Path.Combine(Globals.RootPath, "TombRaiderUnderworld.exe");
 
-            System.IO.FileStream exeFile = null;
+            FileStream exeFile = null;
             try
             {
-                exeFile = System.IO.File.Open(filePath, System.IO.FileMode.Open);
-                System.IO.BinaryReader br = new System.IO.BinaryReader(exeFile);
+                exeFile = File.Open(filePath, FileMode.Open);
 
                 MD5CryptoServiceProvider csp = new MD5CryptoServiceProvider();
                 csp.Initialize();
@@ -1166,7 +1163,7 @@ namespace IxviNia
 
             if (numOfChunks > 0)
             {
-                for (long i = 0; i < (long)numOfChunks; i++)
+                for (long i = 0; i < numOfChunks; i++)
                 {
                     srcFile.Read(tempBuffer, 0, tempBuffer.Length);
                     destFile.Write(tempBuffer, 0, tempBuffer.Length);
@@ -1184,8 +1181,7 @@ namespace IxviNia
 
         static void WriteWithPadding(FileStream srcFile, FileStream destFile, uint paddingSize)
         {
-            uint padding = 0;
-            padding = paddingSize - (uint)srcFile.Length % paddingSize;
+            uint padding = paddingSize - (uint)srcFile.Length % paddingSize;
             WriteFile(srcFile, destFile, (uint)srcFile.Length);
 
             byte[] empty = new byte[padding];
@@ -1199,7 +1195,7 @@ namespace IxviNia
         /// <returns>fileIndex</returns>
         static int ImportNewHashAndLocale(uint hash, uint locale)
         {
-            uint oldHeaderSize = (uint)(Globals.MainArchive.NumOfFiles * 20);
+            uint oldHeaderSize = Globals.MainArchive.HeaderSize;
             uint newHeaderSize = oldHeaderSize + 20;
 
             oldHeaderSize = ((oldHeaderSize + 2047) & (~((uint)2047)));
@@ -1224,7 +1220,7 @@ namespace IxviNia
                 }
             }
 
-            Globals.FileInfo newFileInfo = new Globals.FileInfo();
+            FileInfo newFileInfo = new FileInfo();
             newFileInfo.filter = locale;
             fileInfoList.Insert(fileIndex, newFileInfo);
             Globals.MainArchive.fileInfos = fileInfoList.ToArray();
@@ -1250,9 +1246,8 @@ namespace IxviNia
 
         static void ImportNewOffset(int fileIndex, uint offset)
         {
-            byte[] buff;
             long locationOnCD0 = Globals.MainArchive.OffsetTableFileInfos + fileIndex * 16 + 8;
-            buff = BitConverter.GetBytes(offset);
+            byte[] buff = BitConverter.GetBytes(offset);
             Globals.MainArchive.bigFilesStream[0].Seek(locationOnCD0, SeekOrigin.Begin);
             Globals.MainArchive.bigFilesStream[0].Write(buff, 0, buff.Length);
             Globals.MainArchive.fileInfos[fileIndex].offset = offset;
@@ -1268,9 +1263,8 @@ namespace IxviNia
 
         static void ImportNewSize(int fileIndex, uint size)
         {
-            byte[] buff;
             long locationOnCD0 = Globals.MainArchive.OffsetTableFileInfos + fileIndex * 16 + 4;
-            buff = BitConverter.GetBytes(size);
+            byte[] buff = BitConverter.GetBytes(size);
             Globals.MainArchive.bigFilesStream[0].Seek(locationOnCD0, SeekOrigin.Begin);
             Globals.MainArchive.bigFilesStream[0].Write(buff, 0, buff.Length);
             Globals.MainArchive.fileInfos[fileIndex].size = size;
@@ -1280,12 +1274,9 @@ namespace IxviNia
 
         static void ExtractFromArchive(FileStream outputFile, int fileIndex)
         {
-            int index = -1;
-            ulong offset = 0;
-
-            offset = (ulong)Globals.MainArchive.fileInfos[fileIndex].offset * 2048;
-            index = (int)(offset / 157286400);
-            offset = offset % (157286400);
+            ulong offset = (ulong)Globals.MainArchive.fileInfos[fileIndex].offset * 2048;
+            int index = (int)(offset / 157286400);
+            offset = offset % 157286400;
             Globals.MainArchive.bigFilesStream[index].Seek((long)offset, SeekOrigin.Begin);
             WriteFile(Globals.MainArchive.bigFilesStream[index], outputFile, Globals.MainArchive.fileInfos[fileIndex].size);
             outputFile.Position = 0;
@@ -1366,7 +1357,7 @@ namespace IxviNia
 
             entries = new List<DrmEntryHeader>(numOfEntries);
 
-            for (int i = 0; i < (int)numOfEntries; ++i)
+            for (int i = 0; i < numOfEntries; ++i)
             {
                 DrmEntryHeader entry = new DrmEntryHeader();
                 entry.DataSize = br.ReadUInt32();

@@ -32,7 +32,7 @@ namespace IxviNia
 
             public void Init(string path)
             {
-                string logFile = System.IO.Path.Combine(path, "ELVITRO_Yukleyici_detaylı_Log.txt");
+                string logFile = Path.Combine(path, "ELVITRO_Yukleyici_detaylı_Log.txt");
 
                 fLog = new StreamWriter(logFile, true, Encoding.UTF8);
                 fLog.AutoFlush = true;
@@ -75,8 +75,7 @@ namespace IxviNia
 
             public void LogMessage(string format, params string[] s)
             {
-                string o = String.Format(format, s);
-                LogMessage(o);
+                LogMessage(String.Format(format, s));
             }
 
             public void LogMessage(string s)
